@@ -37,7 +37,7 @@ namespace ServiceHoaDonDauVao.Tests
 
                 var result = TestEnv.Run("mono", $"\"{Install(api, "1")}\"");
 
-                Assert.Equal(0, result.Item1);
+                Assert.True(result.Item1 == 0, result.Item2);
                 Assert.False(File.Exists(bySender) || File.Exists(direct), result.Item2);
                 Assert.Equal(2, TestEnv.Archived(Path.Combine(_root, "imported")).Length);
                 Assert.Equal(new[] { "folder", "seller@a.test" }, api.Uploads().OrderBy(u => u));
@@ -79,7 +79,7 @@ namespace ServiceHoaDonDauVao.Tests
                 string exe = Install(api, "0");
                 var result = TestEnv.Run("mono", "/usr/lib/mono/4.5/installutil.exe ServiceHoaDonDauVao.exe", Path.GetDirectoryName(exe));
 
-                Assert.Equal(0, result.Item1);
+                Assert.True(result.Item1 == 0, result.Item2);
                 Assert.Contains("OnAfterInstall", result.Item2);
                 Assert.Contains("OnCommitted", result.Item2);
             }
