@@ -223,17 +223,16 @@ class Session(socketserver.BaseRequestHandler):
                 params.append(read_param(r))
         except (ValueError, struct.error) as error:
             return token_error(str(error)) + token_done(0xFE, DONE_ERROR)
-        values = {name.lstrip("@"): value for name, _, _, _, value in params}
+        first = 0  # sp_executesql's @stmt and @params are not the statement's own parameters
         if proc.lower() == "sp_executesql":
-            sql = params[0][4] if params else ""
-            params, values = params[2:], {name.lstrip("@"): value for name, _, _, _, value in params[2:]}
+            sql, first = (params[0][4] if params else ""), 2
         else:
             sql = PROCEDURES.get(proc_key(proc))
             if sql is None:
                 return token_error(f"Could not find stored procedure '{proc}'.", 2812) + token_done(0xFE, DONE_ERROR)
-        out = self.run(sql, values, 0xFF)
+        out = self.run(sql, {name.lstrip("@"): value for name, _, _, _, value in params[first:]}, 0xFF)
         for ordinal, (name, is_output, info, null, _) in enumerate(params):
-            if is_output:
+            if is_output and ordinal >= first:
                 out += struct.pack("<BH", 0xAC, ordinal) + b_varchar(name) + b"\x01" + struct.pack("<IH", 0, 1) + info + null
         return out + token_done(0xFE, 0)
 
