@@ -82,9 +82,24 @@ namespace ServiceHoaDonDauVao.Tests
             File.AppendAllText(Path.Combine(Root, "users"), $"{user}:secret\n");
             foreach (string sub in new[] { "cur", "new", "tmp" })
                 Directory.CreateDirectory(Path.Combine(Root, "mail", user, sub));
+            Deliver(user, "1.eml", new MailboxAddress("Seller A", "seller@a.test"), attachments);
 
+            return new ConfigHoaDonDauVaoModel
+            {
+                id = 1, key_id = "k1", path_root = pathRoot, email_username = user, email_password = "secret",
+                host_mail = "127.0.0.1", none_ssl = true, port_mail = Port,
+                path_source_file = Path.Combine(pathRoot, "source"), path_destination_file = Path.Combine(pathRoot, "imported"),
+            };
+        }
+
+        /// <summary>
+        /// One more message in the user's mailbox, with no From header where from is null.
+        /// </summary>
+        public void Deliver(string user, string fileName, MailboxAddress from, params Tuple<string, string>[] attachments)
+        {
             var message = new MimeMessage();
-            message.From.Add(new MailboxAddress("Seller A", "seller@a.test"));
+            if (from != null)
+                message.From.Add(from);
             message.To.Add(new MailboxAddress("", user + "@localhost"));
             message.Subject = "Invoice";
             var body = new Multipart("mixed") { new TextPart("plain") { Text = "See attached." } };
@@ -100,16 +115,9 @@ namespace ServiceHoaDonDauVao.Tests
                 body.Add(part);
             }
             message.Body = body;
-            message.WriteTo(Path.Combine(Root, "mail", user, "new", "1.eml"));
+            message.WriteTo(Path.Combine(Root, "mail", user, "new", fileName));
             // dovecot serves mail as the "mail" user, never as root.
             Assert.Equal(0, TestEnv.Run("chown", $"-R mail:mail \"{Path.Combine(Root, "mail")}\"").Item1);
-
-            return new ConfigHoaDonDauVaoModel
-            {
-                id = 1, key_id = "k1", path_root = pathRoot, email_username = user, email_password = "secret",
-                host_mail = "127.0.0.1", none_ssl = true, port_mail = Port,
-                path_source_file = Path.Combine(pathRoot, "source"), path_destination_file = Path.Combine(pathRoot, "imported"),
-            };
         }
 
         public void Dispose()
@@ -198,6 +206,18 @@ namespace ServiceHoaDonDauVao.Tests
             string saved = Assert.Single(Directory.GetFiles(config.path_source_file, "*", SearchOption.AllDirectories));
             Assert.Equal(Path.Combine(config.path_source_file, "seller@a.test", SavedName), saved);
             Assert.Equal(invoice, File.ReadAllText(saved).Trim());
+        }
+
+        [Fact]
+        public void ReadAttachments_MessageWithoutSenderIsSavedAndTheNextMessageIsStillRead()
+        {
+            var config = _server.Mailbox(_root, Xml("HoaDon.xml", TestEnv.Invoice()));
+            _server.Deliver(config.email_username, "0.eml", null, Xml("HoaDon.xml", TestEnv.Invoice(shdon: "16")));
+
+            new HoaDonDauVaoHelper().ReadAttachmentFileXML(config, Path.Combine(_root, "pop3.log"));
+
+            Assert.True(File.Exists(Path.Combine(config.path_source_file, "0101234567-1-C23TAA-16-20230504.xml")));
+            Assert.True(File.Exists(Path.Combine(config.path_source_file, "seller@a.test", SavedName)));
         }
 
         [Fact]

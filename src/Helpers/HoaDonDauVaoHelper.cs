@@ -82,7 +82,9 @@ namespace ServiceHoaDonDauVao.Helpers
                             if (file.EndsWith(".xml"))
                             {
                                 //Lấy địa chỉ email
-                                string fromMail = string.Format("{0}", message.From[0]);
+                                // A message with no sender gives an empty address, so its file is
+                                // saved in the source folder itself.
+                                string fromMail = string.Format("{0}", message.From.FirstOrDefault());
                                 // The sender address becomes a folder name, so it is checked below
                                 // to stay inside the source folder.
                                 fromMail = Utils.ParseEmail(fromMail);
