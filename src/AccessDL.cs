@@ -251,6 +251,8 @@ namespace ServiceHoaDonDauVao
                     objDataset = new DataSet();
                     adapter.Fill(objDataset);
                 }
+                // Detaches the caller's parameters so they can be reused in another command.
+                objCommand.Parameters.Clear();
             }
             catch (Exception ex)
             {
@@ -307,6 +309,8 @@ namespace ServiceHoaDonDauVao
                     objDataTable = new DataTable();
                     adapter.Fill(objDataTable);
                 }
+                // Detaches the caller's parameters so they can be reused in another command.
+                objCommand.Parameters.Clear();
             }
             catch (Exception ex)
             {
