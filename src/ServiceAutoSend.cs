@@ -29,7 +29,9 @@ namespace ServiceHoaDonDauVao
 
         protected override void OnStop()
         {
-
+            // No pass starts after the stop request; OnStart makes a new timer.
+            if (_DetectTimer != null)
+                _DetectTimer.Dispose();
         }
     }
 }
