@@ -251,14 +251,13 @@ namespace ServiceHoaDonDauVao.Helpers
         /// <summary>
         /// Đọc dữ liệu của 1 node
         /// </summary>
-        private string returnNode(XmlNode note)
+        private string returnNode(XmlNode node)
         {
-            if (note == null)
+            if (node == null)
             {
                 return string.Empty;
             }
-            string response = string.Format("{0}", note.InnerText.Trim());
-            return response;
+            return node.InnerText.Trim();
         }
 
         /// <summary>
