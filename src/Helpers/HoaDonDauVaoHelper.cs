@@ -432,13 +432,13 @@ namespace ServiceHoaDonDauVao.Helpers
                 var fileNameRandom = Utils.GetFileNameRandom(fileName);
 
                 //Đẩy vào kho chứa
-                HoaDonDauVaoINModel _hoaDonEInpModel = new HoaDonDauVaoINModel();
-                _hoaDonEInpModel.nguon_upload = string.IsNullOrEmpty(nguon_upload) ? "folder" : nguon_upload;
+                HoaDonDauVaoINModel input = new HoaDonDauVaoINModel();
+                input.nguon_upload = string.IsNullOrEmpty(nguon_upload) ? "folder" : nguon_upload;
                 var strxml = File.ReadAllText(path_source_file);
-                _hoaDonEInpModel.data = Utils.Base64Encode(strxml);
+                input.data = Utils.Base64Encode(strxml);
 
                 //Gọi API vào kho
-                JsonRespondModel resultObj = PostImportXML(_hoaDonEInpModel, token);
+                JsonRespondModel resultObj = PostImportXML(input, token);
                 Logs.WriteToLogFile($"[{fileNameRandom}] Import file: - res: {JsonConvert.SerializeObject(resultObj)}");
                 // A failed import leaves the file in place, so it is retried on the next run.
                 if (resultObj == null || !resultObj.Success)
