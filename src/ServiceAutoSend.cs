@@ -8,7 +8,7 @@ namespace ServiceHoaDonDauVao
     {
         private Job _DetectJob = null;
         private Timer _DetectTimer = null;
-        private TimerCallback _TimeSMDelegate = null;
+        private TimerCallback _DetectDelegate = null;
 
         public ServiceAutoSend()
         {
@@ -21,10 +21,10 @@ namespace ServiceHoaDonDauVao
             // makes OnStart throw and the service fail to start.
             int timer_reload = int.Parse(ConfigurationManager.AppSettings["timer_reload"]) * 1000 * 60; //Số phút
             _DetectJob = new Bus();
-            _TimeSMDelegate = _DetectJob.Execute;
+            _DetectDelegate = _DetectJob.Execute;
             // First pass one second after start, then every timer_reload ms; the field holds the
             // timer so it is not garbage collected.
-            _DetectTimer = new Timer(_TimeSMDelegate, this, 1000, timer_reload);
+            _DetectTimer = new Timer(_DetectDelegate, this, 1000, timer_reload);
         }
 
         protected override void OnStop()
