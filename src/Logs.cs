@@ -41,7 +41,6 @@ namespace ServiceHoaDonDauVao
             {
                 #region Create the log message
                 string logInfor = string.Empty;
-                DateTime currentTime = DateTime.Now;
                 string pathLogFolder = GetPathLogFolder();
                 if (!Directory.Exists(pathLogFolder))
                 {
