@@ -87,10 +87,10 @@ namespace ServiceHoaDonDauVao
 
         private static string GetPathFolderBin()
         {
-            string pathLogFolder = Assembly.GetExecutingAssembly().Location;
+            string pathFolderBin = Assembly.GetExecutingAssembly().Location;
             string module_name = Assembly.GetExecutingAssembly().ManifestModule.Name;
-            pathLogFolder = pathLogFolder.Replace(module_name, "");
-            return pathLogFolder;
+            pathFolderBin = pathFolderBin.Replace(module_name, "");
+            return pathFolderBin;
         }
         private static string GetPathLogFile(string pathLogFolder)
         {
